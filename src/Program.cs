@@ -298,7 +298,7 @@ namespace DeferredToolLauncher
             // process having exited.
             try
             	{
-	               Process.GetProcessById(processId);
+	               Process.GetProcessById(processId).Dispose();
 	               processFound = true;
      	
             	}catch {}
