@@ -349,6 +349,7 @@ namespace DeferredToolLauncher
          catch (Exception ex)
          {
             Output.WriteLine("The following error occurred: " + ExceptionPrinter.Print(ex));
+            Environment.ExitCode = 1;
          }
       }
    }

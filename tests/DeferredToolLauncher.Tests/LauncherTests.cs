@@ -17,6 +17,8 @@ namespace DeferredToolLauncher.Tests
 
       private readonly string temp = Path.Combine(Path.GetTempPath(), "dtl_" + Guid.NewGuid().ToString("N"));
 
+      private int exitCode;
+
       public LauncherTests()
       {
          Directory.CreateDirectory(Path.Combine(this.temp, "cwd"));
@@ -34,7 +36,7 @@ namespace DeferredToolLauncher.Tests
          Directory.Delete(this.temp, true);
       }
 
-      /// <summary>Runs the launcher from the folder "cwd" and returns its log, or null when it wrote none.</summary>
+      /// <summary>Runs the launcher from the folder "cwd", keeps its exit code and returns its log, or null when it wrote none.</summary>
       private string Run(string args)
       {
          ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Exe + "\" " + args)
@@ -46,6 +48,7 @@ namespace DeferredToolLauncher.Tests
          using (Process launcher = Process.Start(info))
          {
             launcher.WaitForExit();
+            this.exitCode = launcher.ExitCode;
          }
          return File.Exists(this.Log) ? File.ReadAllText(this.Log) : null;
       }
@@ -99,6 +102,7 @@ namespace DeferredToolLauncher.Tests
             sleep.Kill();
 
             Assert.Contains("Process did not shut down within timeout. Aborting tool launch.", log);
+            Assert.Equal(1, this.exitCode);
             Assert.False(ToolRan());
          }
       }
@@ -135,6 +139,7 @@ namespace DeferredToolLauncher.Tests
       public void DebugLogIsAppendedAcrossRunsAndOnlyWithDebug()
       {
          Assert.Null(Run("-w nothing -s missing"));
+         Assert.Equal(1, this.exitCode);
 
          Run("-d -w nothing -s missing");
          string log = Run("-d -w nothing -s missing");
@@ -173,6 +178,7 @@ namespace DeferredToolLauncher.Tests
          string log = Run(args.Replace("TOOL", this.Tool));
 
          Assert.Contains(error, log);
+         Assert.Equal(1, this.exitCode);
          Assert.False(ToolRan());
       }
    }
