@@ -229,19 +229,18 @@ namespace DeferredToolLauncher
       {
          string fileName = ResolveFileName(processName);
 
-         string filename = fileName;
          // The started program runs with its own folder as working directory, not the launcher's.
          string workingDirectory = Path.GetDirectoryName(fileName);
          
          Output.WriteLine("Starting process with the following parameters:");
-         Output.WriteLine(" - Filename = '" + filename + "'...");
+         Output.WriteLine(" - Filename = '" + fileName + "'...");
          Output.WriteLine(" - Arguments = '" + commandLineArguments + "'...");
          Output.WriteLine(" - WorkingDirectory = '" + workingDirectory + "'...");
 
 
          ProcessStartInfo info = new ProcessStartInfo
          {
-            FileName = filename,
+            FileName = fileName,
             Arguments = commandLineArguments,
             WorkingDirectory = workingDirectory
          };
