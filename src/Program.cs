@@ -212,8 +212,8 @@ namespace DeferredToolLauncher
             }
 
             //or maybe it is relative to the application's startup path?
-            string currentDir = Application.StartupPath;
-            abs = Path.Combine(currentDir, fileNameWoPath);
+            string startupPath = Application.StartupPath;
+            abs = Path.Combine(startupPath, fileNameWoPath);
             if (File.Exists(abs))
             {
                Output.WriteLine("DEBUG: Found file at '" + abs + "'...");
@@ -336,8 +336,8 @@ namespace DeferredToolLauncher
             ProcessWaiter processWaiter = new ProcessWaiter();
             // A process name takes priority over an id; the id is used only when no name was set.
             // A numeric value after -w is taken as an id, not a name.
-            bool processFound = String.IsNullOrEmpty(argumentParser.ProcessToWaitFor) ? processWaiter.Wait(argumentParser.ProcessIdToWaitFor, argumentParser.TimeoutS) : processWaiter.Wait(argumentParser.ProcessToWaitFor, argumentParser.TimeoutS);
-            if (!processFound)
+            bool processExited = String.IsNullOrEmpty(argumentParser.ProcessToWaitFor) ? processWaiter.Wait(argumentParser.ProcessIdToWaitFor, argumentParser.TimeoutS) : processWaiter.Wait(argumentParser.ProcessToWaitFor, argumentParser.TimeoutS);
+            if (!processExited)
             {
                throw new Exception("Process did not shut down within timeout. Aborting tool launch.");
             }
