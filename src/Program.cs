@@ -296,11 +296,11 @@ namespace DeferredToolLauncher
             // Any exception from the lookup, not only the one for a missing id, is treated as the
             // process having exited.
             try
-            	{
-	               Process.GetProcessById(processId).Dispose();
-	               processFound = true;
-     	
-            	}catch {}
+            {
+               Process.GetProcessById(processId).Dispose();
+               processFound = true;
+            }
+            catch {}
 
             if (!processFound)
             {
